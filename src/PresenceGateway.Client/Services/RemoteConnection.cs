@@ -180,7 +180,7 @@ public sealed class RemoteSession : IDisposable
             using var request = await AuthorizedRequest(HttpMethod.Post,
                 "desktop-api/commands", cancellationToken);
             request.Content = JsonContent.Create(new RemoteCommandRequest(requestId,
-                _snapshot?.State.Stamp ?? revision, kind, args), options: Json);
+                _snapshot?.Revision ?? revision, kind, args), options: Json);
             using var response = await SendAsync(request, cancellationToken);
             await RequireAuthorizedSuccess(response);
             var result = await ReadAsync<RemoteCommandResult>(response, cancellationToken);
