@@ -41,7 +41,7 @@ public partial class MainWindow : Window
         MinHeight = Math.Min(MinHeight, workArea.Height);
         Width = Math.Min(Width, workArea.Width);
         Height = Math.Min(Height, workArea.Height);
-        ServerInput.Text = "https://presence.example";
+        ServerInput.Text = ServerAddress.Default;
         InitializeUpdates();
         Closed += (_, _) =>
         {
