@@ -102,7 +102,11 @@ public sealed class DeviceRulesTests
         Assert.Equal("A1 · Hall", selection.Options.Single(option => option.Serial == "SN1").RoomName);
         Assert.False(selection.Options.Single(option => option.Serial == "SN9").Approved);
 
-        selection.Options.Single(option => option.Serial == "SN2").IsSelected = true;
+        var changed = 0;
+        var cour = selection.Options.Single(option => option.Serial == "SN2");
+        cour.PropertyChanged += (_, _) => changed++;
+        cour.IsSelected = true;
+        Assert.Equal(1, changed);
         selection.Update(devices, ["SN1", "SN9"], rooms);
         Assert.Equal(["SN2", "SN1", "SN9"], selection.SelectedSerials);
         Assert.True(selection.IsDirty);
