@@ -11,6 +11,7 @@ var json = JsonSerializerOptions.Web;
 var data = JsonSerializer.Deserialize<StandInData>(
     File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data.json")), json)!;
 var installer = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, data.ClientUpdate.Installer));
+var installerSha256 = Convert.ToHexString(SHA256.HashData(installer));
 var accounts = data.Accounts.ToList();
 var tokens = new Dictionary<string, (Guid Account, DateTimeOffset Expires)>();
 var refreshTokens = new Dictionary<string, Guid>();
@@ -226,7 +227,7 @@ app.MapGet("/desktop-api/client-update", (HttpRequest request) => new
 {
     version = data.ClientUpdate.Version,
     installerUrl = $"{Origin(request)}/downloads/{data.ClientUpdate.Installer}",
-    sha256 = Convert.ToHexString(SHA256.HashData(installer)),
+    sha256 = installerSha256,
 });
 
 app.MapGet("/downloads/" + data.ClientUpdate.Installer, () => Results.File(installer, "application/octet-stream"));
