@@ -16,12 +16,6 @@ public sealed class ClientUpdateService : IDisposable
 
     private sealed record Manifest(string Version, string InstallerUrl, string Sha256);
 
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
-    {
-        RespectNullableAnnotations = true,
-        RespectRequiredConstructorParameters = true,
-    };
-
     public ClientUpdateService() : this(new Uri(new Uri(ServerAddress.Default + "/"), ManifestPath),
         new HttpClientHandler())
     { }
@@ -34,7 +28,7 @@ public sealed class ClientUpdateService : IDisposable
 
     public async Task<ClientUpdate?> CheckAsync(Version current, CancellationToken cancellationToken)
     {
-        var manifest = await _http.GetFromJsonAsync<Manifest>(_manifest, Json, cancellationToken)
+        var manifest = await _http.GetFromJsonAsync<Manifest>(_manifest, RemoteSession.Json, cancellationToken)
             ?? throw new JsonException("Manifeste de mise à jour vide.");
         if (!System.Version.TryParse(manifest.Version, out var version)
             || !Uri.TryCreate(_manifest, manifest.InstallerUrl, out var installer)

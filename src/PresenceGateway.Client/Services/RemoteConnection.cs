@@ -21,7 +21,7 @@ public sealed class RemoteSession : IDisposable
     private DateTimeOffset _expiresAt;
     private bool _disposed;
 
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
+    internal static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
     {
         RespectNullableAnnotations = true,
         RespectRequiredConstructorParameters = true,
