@@ -1,3 +1,6 @@
+using PresenceGateway.Core.DTOs;
+using PresenceGateway.Core.Remote;
+
 namespace PresenceGateway.Client.Services;
 
 public sealed class CaptureSourceSelection
@@ -8,7 +11,7 @@ public sealed class CaptureSourceSelection
     public string[] SelectedSerials => Options.Where(option => option.IsSelected).Select(option => option.Serial).ToArray();
     public bool IsDirty => !_saved.SetEquals(SelectedSerials);
 
-    public void Update(IEnumerable<global::PresenceGateway.Core.Remote.RemoteDevice> devices, IEnumerable<string> savedSerials, IEnumerable<global::PresenceGateway.Core.DTOs.GatewayRoom> rooms)
+    public void Update(IEnumerable<RemoteDevice> devices, IEnumerable<string> savedSerials, IEnumerable<GatewayRoom> rooms)
     {
         var selectedSet = (IsDirty ? SelectedSerials : savedSerials.ToArray()).ToHashSet(StringComparer.OrdinalIgnoreCase);
         _saved = savedSerials.ToHashSet(StringComparer.OrdinalIgnoreCase);
