@@ -337,7 +337,7 @@ public sealed class RemoteSession : IDisposable
             throw new ClientException("Le serveur a demandé une redirection inattendue. Aucun identifiant n’a été transmis à cette autre adresse.");
         if (!response.IsSuccessStatusCode)
             throw new ClientException(
-                $"Le serveur est indisponible ou non configuré pour le client (HTTP {(int)response.StatusCode}).");
+                $"Le serveur est indisponible ou non configuré pour le client (HTTP {status}).");
         return Task.CompletedTask;
     }
 
