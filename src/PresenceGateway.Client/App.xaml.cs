@@ -1,7 +1,3 @@
-using Microsoft.Win32;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Text.Json;
 using System.Windows;
 
 namespace PresenceGateway.Client;
